@@ -98,8 +98,7 @@ void ServeSql(TcpClient client)
             Send(stream, ((MemoryStream)reply.BaseStream).ToArray());
         }
     }
-    catch (EndOfStreamException) { }
-    catch (IOException) { }
+    catch (IOException) { } // the client closed the connection
 }
 
 // RPC request: ALL_HEADERS, procedure name, option flags, then one NVARCHAR parameter.
