@@ -72,7 +72,7 @@ void ServeSql(TcpClient client)
                 Token(reply, 0xAD, t => { t.Write((byte)1); t.Write(new byte[] { 0x74, 0, 0, 4 }); BVarChar(t, "stubs"); t.Write(1); });
                 Token(reply, 0xE3, t => { t.Write((byte)7); t.Write((byte)5); t.Write(collation); t.Write((byte)0); });
                 Token(reply, 0xE3, t => { t.Write((byte)1); BVarChar(t, "CRM"); BVarChar(t, ""); });
-                Done(reply, 0xFD, 0);
+                Done(reply, 0xFD, 0, 0);
             }
             else if (type == 0x03 && ReadCall(message) is (string procedure, string ids) && procedure == "sp_MandateList_CRM")
             {
@@ -90,9 +90,9 @@ void ServeSql(TcpClient client)
                     reply.Write((byte)0xD1);
                     foreach (var value in row) { reply.Write((ushort)(value.Length * 2)); reply.Write(Encoding.Unicode.GetBytes(value)); }
                 }
-                Done(reply, 0xFF, rows.Count);
+                Done(reply, 0xFF, 0x10, rows.Count); // the count is valid
                 reply.Write((byte)0x79); reply.Write(0);
-                Done(reply, 0xFE, 0);
+                Done(reply, 0xFE, 0, 0);
             }
             else return;
             Send(stream, ((MemoryStream)reply.BaseStream).ToArray());
@@ -147,9 +147,9 @@ void Token(BinaryWriter writer, byte token, Action<BinaryWriter> write)
     writer.Write(token); writer.Write((ushort)body.Length); writer.Write(body.ToArray());
 }
 
-void Done(BinaryWriter writer, byte token, long rows)
+void Done(BinaryWriter writer, byte token, ushort status, long rows)
 {
-    writer.Write(token); writer.Write((ushort)(token == 0xFF ? 0x10 : 0)); writer.Write((ushort)0); writer.Write(rows);
+    writer.Write(token); writer.Write(status); writer.Write((ushort)0); writer.Write(rows);
 }
 
 void BVarChar(BinaryWriter writer, string text)
