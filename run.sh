@@ -15,6 +15,7 @@ stop() {
   if [ -f run/pids ]; then kill $(cat run/pids) 2>/dev/null || true; rm run/pids; sleep 1; fi
 }
 stop
+if [ "${1:-start}" = test ]; then trap stop EXIT; fi
 mkdir -p run
 
 # The gateway's key pair, and its certificate in Mono's LocalMachine/My store under the serial in Web.config.
@@ -35,7 +36,6 @@ nginx -p "$PWD" -c nginx.conf -g 'daemon off;' > /dev/null 2>&1 & echo $! >> run
 timeout 120 bash -c 'until curl -so /dev/null 127.0.0.1:8081 && curl -sfo /dev/null 127.0.0.1:8080/Mandate.aspx; do sleep 1; done'
 
 if [ "${1:-start}" = test ]; then
-  trap stop EXIT
   dotnet test tests --nologo
 else
   echo 'Mandate page at http://127.0.0.1:8080/Mandate.aspx; gateway log in run/stubs.log; stop with: kill $(cat run/pids)'
