@@ -79,18 +79,20 @@ namespace CRM_For_Live
                 string constr = ConfigurationManager.ConnectionStrings["constr"].ConnectionString;
                 DataSet ds = new DataSet();
                 DataTable dtstudents = new DataTable();
-                SqlConnection con = new SqlConnection(constr);
-                con.Open();
+                using (SqlConnection con = new SqlConnection(constr))
+                {
+                    con.Open();
 
-                SqlCommand cmd = new SqlCommand("sp_MandateList_CRM", con);
-                // The timeout is in seconds.
-                cmd.CommandTimeout = 100000;
-                cmd.CommandType = CommandType.StoredProcedure;
+                    SqlCommand cmd = new SqlCommand("sp_MandateList_CRM", con);
+                    // The timeout is in seconds.
+                    cmd.CommandTimeout = 100000;
+                    cmd.CommandType = CommandType.StoredProcedure;
 
-                cmd.Parameters.Add(new SqlParameter("@CommaSepratedMRID", TextBox4.Text.ToString()));
-                SqlDataAdapter da = new SqlDataAdapter(cmd);
-                da.Fill(ds);
-                con.Close();
+                    cmd.Parameters.Add(new SqlParameter("@CommaSepratedMRID", TextBox4.Text.ToString()));
+                    SqlDataAdapter da = new SqlDataAdapter(cmd);
+                    da.Fill(ds);
+                    con.Close();
+                }
                 dtstudents = ds.Tables[0];
                 int r = dtstudents.Rows.Count;
 
