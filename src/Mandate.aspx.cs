@@ -30,6 +30,7 @@ namespace CRM_For_Live
             // validOnly means expired or untrusted certificates still match. Exactly one match is
             // required, otherwise this throws.
             X509Certificate2Collection certCollection = store.Certificates.Find(X509FindType.FindBySerialNumber, certificateName, false);
+            store.Close();
 
             if (certCollection.Count == 1)
             {
@@ -326,6 +327,7 @@ namespace CRM_For_Live
             X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
             X509Certificate2Collection certCollection = store.Certificates.Find(X509FindType.FindBySerialNumber, certificateName, false);
+            store.Close();
 
             if (certCollection.Count == 1)
             {
