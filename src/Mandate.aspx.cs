@@ -74,7 +74,7 @@ namespace CRM_For_Live
         }
         private void BindGridv5()
         {
-            // Any failure is swallowed, so the grid keeps whatever it was last bound to.
+            // On a failure the grid keeps whatever it was last bound to, and the user is told.
             try
             {
                 string constr = ConfigurationManager.ConnectionStrings["constr"].ConnectionString;
@@ -103,6 +103,7 @@ namespace CRM_For_Live
             }
             catch (Exception)
             {
+                ClientScript.RegisterStartupScript(this.GetType(), "error", "alert('The mandate list could not be loaded.');", true);
             }
 
         }

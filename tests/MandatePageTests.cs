@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 // Drives the page through the running site (run.sh test starts it) as a browser posts it.
@@ -67,6 +69,26 @@ public class MandatePageTests
         Assert.Equal(ids, Rows(page).Select(row => row.MerchantRequestId));
 
         Assert.Empty(Rows(Post(page, ("TextBox4", "NO-SUCH-ID"), ("Button5", "Search"))));
+    }
+
+    [Fact]
+    public void SearchTellsTheUserWhenTheDatabaseIsDown()
+    {
+        var listed = List();
+        var pids = Checkout + "/run/pids";
+        Process.Start("kill", File.ReadLines(pids).First()).WaitForExit();
+        try
+        {
+            var page = Post(listed, ("TextBox4", Mandates[1][1]), ("Button5", "Search"));
+            Assert.Contains("alert('The mandate list could not be loaded.');", page);
+        }
+        finally
+        {
+            // Starts the stand-ins again as run.sh does, in their place in run/pids, and waits until the page lists the mandates.
+            var start = new ProcessStartInfo("bash", "-c 'dotnet run/stubs/Stubs.dll >> run/stubs.log 2>&1 & sed -i \"1s/.*/$!/\" run/pids'") { WorkingDirectory = Checkout };
+            Process.Start(start).WaitForExit();
+            for (var tries = 0; tries < 60 && Rows(List()).Count == 0; tries++) Thread.Sleep(1000);
+        }
     }
 
     [Fact]
