@@ -70,9 +70,9 @@ namespace CRM_For_Live
 
         protected void Submit(object sender, EventArgs e)
         {
-            BindGridv5();
+            BindGrid();
         }
-        private void BindGridv5()
+        private void BindGrid()
         {
             // On a failure the grid keeps whatever it was last bound to, and the user is told.
             try
@@ -131,7 +131,7 @@ namespace CRM_For_Live
 
         protected void Button5_Click(object sender, EventArgs e)
         {
-            BindGridv5();
+            BindGrid();
         }
 
         protected void Btnstn_Click(object sender, EventArgs e)
@@ -183,7 +183,7 @@ namespace CRM_For_Live
             // The ID list is cleared before rebinding, so the grid is refilled with whatever the
             // procedure returns for an empty string.
             TextBox4.Text = "";
-            BindGridv5();
+            BindGrid();
         }
 
     }
