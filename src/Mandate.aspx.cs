@@ -79,7 +79,6 @@ namespace CRM_For_Live
             {
                 string constr = ConfigurationManager.ConnectionStrings["constr"].ConnectionString;
                 DataSet ds = new DataSet();
-                DataTable dtstudents = new DataTable();
                 using (SqlConnection con = new SqlConnection(constr))
                 {
                     con.Open();
@@ -89,15 +88,14 @@ namespace CRM_For_Live
                     cmd.CommandTimeout = 100000;
                     cmd.CommandType = CommandType.StoredProcedure;
 
-                    cmd.Parameters.Add(new SqlParameter("@CommaSepratedMRID", TextBox4.Text.ToString()));
+                    cmd.Parameters.Add(new SqlParameter("@CommaSepratedMRID", TextBox4.Text));
                     SqlDataAdapter da = new SqlDataAdapter(cmd);
                     da.Fill(ds);
                     con.Close();
                 }
-                dtstudents = ds.Tables[0];
-                int r = dtstudents.Rows.Count;
+                DataTable mandates = ds.Tables[0];
 
-                GridView5.DataSource = dtstudents;
+                GridView5.DataSource = mandates;
                 GridView5.DataBind();
 
             }
