@@ -137,27 +137,26 @@ namespace CRM_For_Live
             int i = 0;
             foreach (GridViewRow row in GridView5.Rows)
             {
-                CheckBox ckbHeader = (CheckBox)row.FindControl("CheckBox1");
-                if (ckbHeader.Checked)
+                CheckBox rowCheckBox = (CheckBox)row.FindControl("CheckBox1");
+                if (rowCheckBox.Checked)
                 {
                     Label lblmrid = (Label)row.FindControl("Label2");
                     Label lblstage = (Label)row.FindControl("Label321");
                     Label lblappno = (Label)row.FindControl("Label1");
 
                     string stage = lblstage.Text;
-                    string merchantrequestid = lblmrid.Text;
-                    string mndtid12 = lblappno.Text;
+                    string merchantRequestId = lblmrid.Text;
+                    string applicationNo = lblappno.Text;
 
                     // Convert.ToInt32 throws on non-numeric stage text and nothing here catches
                     // it, so the loop stops midway; rows already posted stay posted. Only stages
                     // below 9 are submitted.
                     if (Convert.ToInt32(stage) < 9)
                     {
-                        X509Certificate2 cert = getCertificate(publicSSl);
-                        RijndaelManagedEncryptionlive.Response finalResponse = new RijndaelManagedEncryptionlive.Response();
+                        getCertificate(publicSSl);
                         //This is post request I need to send Object through Post Request
-                        string inputJson = "{\r\n\"ApplicationNo\":\"" + mndtid12.ToString() + "\",\"MerchantRequestId\":\"" + merchantrequestid + "\"\r\n}";
-                        finalResponse = RijndaelManagedEncryptionlive.EncryptRijndael(inputJson, publicSSl);
+                        string inputJson = "{\r\n\"ApplicationNo\":\"" + applicationNo + "\",\"MerchantRequestId\":\"" + merchantRequestId + "\"\r\n}";
+                        RijndaelManagedEncryptionlive.Response finalResponse = RijndaelManagedEncryptionlive.EncryptRijndael(inputJson, publicSSl);
                         string asJson = JsonConvert.SerializeObject(finalResponse, Newtonsoft.Json.Formatting.None);
                         // Paces the posts in pairs: the first two go out at once, then each
                         // further pair waits 10 seconds first. With five ticked rows, posts 1 and
@@ -168,11 +167,11 @@ namespace CRM_For_Live
                             Thread.Sleep(10000);
                             i = 0;
                         }
-                        var client1 = new RestClient(TransUrl + "/api/JusPayExecuteMandate");
-                        var request1 = new RestRequest(Method.POST);
-                        request1.AddHeader("authorization", "Bearer " + token);
-                        request1.AddParameter("application/json", asJson, ParameterType.RequestBody);
-                        IRestResponse response1 = client1.Execute(request1);
+                        var client = new RestClient(TransUrl + "/api/JusPayExecuteMandate");
+                        var request = new RestRequest(Method.POST);
+                        request.AddHeader("authorization", "Bearer " + token);
+                        request.AddParameter("application/json", asJson, ParameterType.RequestBody);
+                        client.Execute(request);
                         i++;
 
                     }
