@@ -22,14 +22,13 @@ namespace CRM_For_Live
         static string publicSSl = System.Configuration.ConfigurationManager.AppSettings["public"].ToString();
         static string token = System.Configuration.ConfigurationManager.AppSettings["token"].ToString();
         static string TransUrl = System.Configuration.ConfigurationManager.AppSettings["TransUrl"].ToString();
-        private static X509Certificate2 getCertificate(string certificateName)
+        private static X509Certificate2 getCertificate(string serialNumber)
         {
             X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
-            // The lookup is by serial number, whatever the parameter is called. Passing false for
-            // validOnly means expired or untrusted certificates still match. Exactly one match is
-            // required, otherwise this throws.
-            X509Certificate2Collection certCollection = store.Certificates.Find(X509FindType.FindBySerialNumber, certificateName, false);
+            // The lookup is by serial number. Passing false for validOnly means expired or untrusted
+            // certificates still match. Exactly one match is required, otherwise this throws.
+            X509Certificate2Collection certCollection = store.Certificates.Find(X509FindType.FindBySerialNumber, serialNumber, false);
             store.Close();
 
             if (certCollection.Count == 1)
@@ -39,10 +38,10 @@ namespace CRM_For_Live
             }
             else if (certCollection.Count > 1)
             {
-                throw new Exception(string.Format("More than one certificate with name '{0}' found in store LocalMachine/My.", certificateName));
+                throw new Exception(string.Format("More than one certificate with name '{0}' found in store LocalMachine/My.", serialNumber));
             }
 
-            throw new Exception(string.Format("Certificate '{0}' not found in store LocalMachine/My.", certificateName));
+            throw new Exception(string.Format("Certificate '{0}' not found in store LocalMachine/My.", serialNumber));
         }
         private static RijndaelManaged GetCryptoAlgorithm()
         {
@@ -222,7 +221,7 @@ namespace CRM_For_Live
         public static string encryptionKey = "YOUR_ENCRYPTION_KEY";
         public static string initialisationVector = "YOUR_INITIALISATION_VECTOR";
 
-        public static Response EncryptRijndael(string text, string SerialNo)
+        public static Response EncryptRijndael(string text, string serialNumber)
         {
             if (string.IsNullOrEmpty(text))
                 throw new ArgumentNullException("text");
@@ -247,7 +246,7 @@ namespace CRM_For_Live
             }
             string Encrypted = Convert.ToBase64String(memoryStream.ToArray());
             byte[] keyBytes = rijndaelManaged.Key;
-            X509Certificate2 cert = getCertificate(SerialNo);
+            X509Certificate2 cert = getCertificate(serialNumber);
             string encryptedKey;
             // The cast requires an RSA key in the certificate. Passing false selects PKCS#1 v1.5
             // padding rather than OAEP, which is why oaepHashingAlgorithm is sent as "NONE".
@@ -320,11 +319,11 @@ namespace CRM_For_Live
         }
        
 
-        public static X509Certificate2 getCertificate(string certificateName)
+        public static X509Certificate2 getCertificate(string serialNumber)
         {
             X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection certCollection = store.Certificates.Find(X509FindType.FindBySerialNumber, certificateName, false);
+            X509Certificate2Collection certCollection = store.Certificates.Find(X509FindType.FindBySerialNumber, serialNumber, false);
             store.Close();
 
             if (certCollection.Count == 1)
@@ -334,10 +333,10 @@ namespace CRM_For_Live
             }
             else if (certCollection.Count > 1)
             {
-                throw new Exception(string.Format("More than one certificate with name '{0}' found in store LocalMachine/My.", certificateName));
+                throw new Exception(string.Format("More than one certificate with name '{0}' found in store LocalMachine/My.", serialNumber));
             }
 
-            throw new Exception(string.Format("Certificate '{0}' not found in store LocalMachine/My.", certificateName));
+            throw new Exception(string.Format("Certificate '{0}' not found in store LocalMachine/My.", serialNumber));
         }
         /// <summary>
         /// Property names are serialized as they stand, so renaming any of them changes the JSON
