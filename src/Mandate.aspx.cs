@@ -244,7 +244,7 @@ namespace CRM_For_Live
                     streamWriter.Write(text);
                 }
             }
-            string Encrypted = Convert.ToBase64String(memoryStream.ToArray());
+            string encrypted = Convert.ToBase64String(memoryStream.ToArray());
             byte[] keyBytes = rijndaelManaged.Key;
             X509Certificate2 cert = getCertificate(serialNumber);
             string encryptedKey;
@@ -261,10 +261,9 @@ namespace CRM_For_Live
             response.clientInfo = "";
             response.oaepHashingAlgorithm = "NONE";
             response.iv = Convert.ToBase64String(rijndaelManaged.IV);
-            response.encryptedData = Encrypted;
+            response.encryptedData = encrypted;
             response.optionalParam = "";
             response.service = "";
-            var asJson = JsonConvert.SerializeObject(response, Newtonsoft.Json.Formatting.None);
 
             return response;
         }
