@@ -113,15 +113,13 @@ namespace CRM_For_Live
             foreach (GridViewRow row in GridView5.Rows)
             {
                 CheckBox myCheckBox = (CheckBox)row.FindControl("CheckBox1");
+                if (ckbHeader.Checked)
                 {
-                    if (ckbHeader.Checked)
-                    {
-                        myCheckBox.Checked = true;
-                    }
-                    else
-                    {
-                        myCheckBox.Checked = false;
-                    }
+                    myCheckBox.Checked = true;
+                }
+                else
+                {
+                    myCheckBox.Checked = false;
                 }
             }
         }
